@@ -138,6 +138,14 @@ public class MockSilverPayService : ISilverPayService
     }
 
     /// <summary>
+    /// The coins the mock can take orders for: those of its rate tables.
+    /// </summary>
+    public Task<List<string>> GetSupportedCurrenciesAsync()
+    {
+        return Task.FromResult(Enum.GetNames<CryptoCurrency>().ToList());
+    }
+
+    /// <summary>
     /// Each of order_id, external_id, status, amount, address and tx_hash must be present.
     /// GetProperty throws if one is missing, and the catch below turns that into null. Only
     /// "confirmations" is optional and defaults to 1.

@@ -3,6 +3,7 @@ using LittleShop.DTOs;
 using LittleShop.Models;
 using Microsoft.EntityFrameworkCore;
 using WebPush;
+using PushSubscription = LittleShop.Models.PushSubscription;
 using System.Text.Json;
 
 namespace LittleShop.Services;

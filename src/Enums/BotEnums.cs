@@ -1,0 +1,11 @@
+namespace LittleShop.Enums;
+
+public enum BotType
+{
+    Telegram
+}
+
+public enum BotStatus
+{
+    Active
+}

@@ -1,0 +1,13 @@
+namespace LittleShop.Enums;
+
+public enum CryptoCurrency
+{
+    BTC,
+    ETH,
+    LTC,
+    XMR,
+    DASH,
+    DOGE,
+    ZEC,
+    USDT
+}

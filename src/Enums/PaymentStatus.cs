@@ -1,0 +1,9 @@
+namespace LittleShop.Enums;
+
+public enum PaymentStatus
+{
+    Pending,
+    Paid,
+    Completed,
+    Expired
+}

@@ -1,0 +1,8 @@
+namespace LittleShop.Enums;
+
+public enum ProductWeightUnit
+{
+    Unit,
+    Grams,
+    Kilogram
+}

@@ -1,0 +1,20 @@
+using LittleShop.Enums;
+
+namespace LittleShop.Models;
+
+public class CryptoPayment
+{
+    public Guid Id { get; set; }
+    public Guid OrderId { get; set; }
+    public CryptoCurrency Currency { get; set; }
+    public string WalletAddress { get; set; } = string.Empty;
+    public decimal RequiredAmount { get; set; }
+    public decimal PaidAmount { get; set; }
+    public PaymentStatus Status { get; set; }
+    public string? BTCPayInvoiceId { get; set; }
+    public string? SilverPayOrderId { get; set; }
+    public string? TransactionHash { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime? PaidAt { get; set; }
+    public DateTime ExpiresAt { get; set; }
+}
