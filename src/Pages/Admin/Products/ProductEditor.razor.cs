@@ -243,13 +243,27 @@ public class ProductEditor : ComponentBase
         }
     }
     
-    private void OnPhotoSelected(string value)
+    /// <summary>
+    /// The file input hands over the picked image as a data URL; it is stored through the product
+    /// service as an uploaded file, and the stored photos are shown again.
+    /// </summary>
+    private async Task OnPhotoSelected(string value)
     {
+        if (ProductId == null || string.IsNullOrEmpty(value)) return;
+
+        _uploading = true;
+        var bytes = Convert.FromBase64String(value[(value.IndexOf(',') + 1)..]);
+        using var stream = new MemoryStream(bytes);
+        var fileName = "photo." + value.Split(';')[0].Split('/').Last();
+        await ProductService.AddProductPhotoAsync(ProductId.Value, new FormFile(stream, 0, bytes.Length, "file", fileName));
+        _photos = (await ProductService.GetProductByIdAsync(ProductId.Value))?.Photos ?? _photos;
+        _uploadedPhotoBase64 = null;
+        _uploading = false;
     }
     
     /// <summary>
-    /// Asks through the browser's window.confirm, which returns false on Cancel. Only then is the
-    /// photo removed from the local list shown in the carousel.
+    /// Asks through the browser's window.confirm, which returns false on Cancel. Otherwise the
+    /// photo is removed from the product and from the local list shown in the carousel.
     /// </summary>
     private async Task DeletePhoto(Guid photoId)
     {
@@ -261,6 +275,7 @@ public class ProductEditor : ComponentBase
         
         try
         {
+            await ProductService.RemoveProductPhotoAsync(ProductId.Value, photoId);
             _photos.RemoveAll(p => p.Id == photoId);
         }
         catch (Exception ex)
