@@ -100,7 +100,7 @@ namespace LittleShop.Services
 
                 // Validate token first
                 using var httpClient = new HttpClient();
-                var response = await httpClient.GetAsync($"https://api.telegram.org/bot{botToken}/getMe");
+                var response = await httpClient.GetAsync($"{_serviceProvider.GetRequiredService<IConfiguration>()["Telegram:ApiUrl"] ?? "https://api.telegram.org"}/bot{botToken}/getMe");
                 if (!response.IsSuccessStatusCode)
                 {
                     _logger.LogWarning("Invalid bot token for bot {BotId}", botId);
