@@ -64,8 +64,9 @@ public class SilverPayService : ISilverPayService
     {
         var (baseUrl, apiKey, _) = await GetSettingsAsync();
         
-        // Update base URL if it changed
-        if (_httpClient.BaseAddress?.ToString() != baseUrl)
+        // Update base URL if it changed. Compared as a Uri, since BaseAddress reads back with a
+        // trailing slash and a client that has sent a request refuses a new BaseAddress.
+        if (_httpClient.BaseAddress != new Uri(baseUrl))
         {
             _httpClient.BaseAddress = new Uri(baseUrl);
             _logger.LogInformation("Updated SilverPay base URL to {BaseUrl}", baseUrl);

@@ -426,7 +426,7 @@ public class ProductEditor : ComponentBase
             // a delete.
             builder.AddComponentParameter(7, "SelectedIndex", _selectedPhotoIndex);
             builder.AddComponentParameter(8, "SelectedIndexChanged", EventCallback.Factory.Create<int>(this, index => { _selectedPhotoIndex = index; }));
-            builder.AddAttribute(9, "ChildContent", (RenderFragment)RenderPhotoSlides);
+            builder.AddAttribute(9, "Items", (RenderFragment)RenderPhotoSlides);
             builder.CloseComponent();
         }
         else

@@ -134,8 +134,9 @@ namespace LittleShop.Areas.Admin.Components.Products
                     var result = await ProductService.CreateProductAsync(createDto);
                     var productResult = result;
                     
-                    // Navigate to edit mode with new product ID
-                    Navigation.NavigateTo($"/admin/products/blazor/{productResult.Id}");
+                    // Navigate to edit mode with new product ID; Blazor.cshtml hosts this component
+                    // without a router, so only a full load opens the new page.
+                    Navigation.NavigateTo($"/admin/products/blazor/{productResult.Id}", forceLoad: true);
                 }
                 else
                 {
@@ -174,7 +175,7 @@ namespace LittleShop.Areas.Admin.Components.Products
             selectedTab = "details";
             
             // Navigate to new product mode
-            Navigation.NavigateTo("/admin/products/blazor");
+            Navigation.NavigateTo("/admin/products/blazor", forceLoad: true);
         }
 
         private void OnCancel()

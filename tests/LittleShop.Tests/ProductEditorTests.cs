@@ -1,0 +1,154 @@
+using Bunit;
+using LittleShop.Areas.Admin.Components.Products;
+using LittleShop.Data;
+using LittleShop.Models;
+using LittleShop.Pages.Admin.Products;
+using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Radzen.Blazor;
+
+namespace LittleShop.Tests;
+
+/// <summary>
+/// The three product editors rendered with the shop's own services, and the pages that host them.
+/// </summary>
+public class ProductEditorTests
+{
+    [Theory]
+    [InlineData(typeof(ProductsBlazorSimple), "/admin/products/blazor")]
+    [InlineData(typeof(ProductsBlazor), "/blazor/admin/products")]
+    public async Task SimpleEditorsCreateEditAndStartANewProduct(Type editor, string route)
+    {
+        using var factory = new ShopFactory();
+        using var scope = factory.Services.CreateScope();
+        using var ctx = Context(scope);
+        var context = factory.Service<LittleShopContext>(scope);
+        var books = await context.Categories.SingleAsync(c => c.Name == "Books");
+        var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+
+        var form = ctx.Render(Editor(editor, null));
+        form.FindAll("input.form-control")[0].Change("Desk Lamp");
+        form.FindAll("input.form-control")[1].Change("19.99");
+        form.Find("select.form-select").Change(books.Id.ToString());
+        form.Find("form").Submit();
+
+        var lamp = await context.Products.AsNoTracking().SingleAsync(p => p.Name == "Desk Lamp");
+        Assert.True(lamp.IsActive);
+        Assert.Equal((19.99m, books.Id), (lamp.Price, lamp.CategoryId));
+        Assert.EndsWith($"{route}/{lamp.Id}", navigation.Uri);
+
+        var edit = ctx.Render(Editor(editor, lamp.Id));
+        Assert.Equal("Desk Lamp", edit.FindAll("input.form-control")[0].GetAttribute("value"));
+        edit.FindAll("input.form-control")[1].Change("24.50");
+        edit.Find("form").Submit();
+        Assert.Equal(24.50m, (await context.Products.AsNoTracking().SingleAsync(p => p.Id == lamp.Id)).Price);
+
+        edit.Find("button.btn-success").Click();
+        Assert.EndsWith(route, navigation.Uri);
+
+        // The page that hosts the editor shows the product to a signed-in admin.
+        var admin = await factory.AdminClientAsync();
+        var page = await admin.GetStringAsync($"{route}/{lamp.Id}");
+        Assert.Contains("value=\"Desk Lamp\"", page);
+        Assert.Contains("_framework/blazor.server.js", page);
+    }
+
+    [Fact]
+    public async Task ProductEditorCreatesEditsClonesAndStartsANewProduct()
+    {
+        using var factory = new ShopFactory();
+        using var scope = factory.Services.CreateScope();
+        using var ctx = Context(scope);
+        var context = factory.Service<LittleShopContext>(scope);
+        var books = await context.Categories.SingleAsync(c => c.Name == "Books");
+        var navigation = ctx.Services.GetRequiredService<NavigationManager>();
+        var collection = new VariantCollection { Id = Guid.NewGuid(), Name = "Sizes", IsActive = true, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow };
+        context.VariantCollections.Add(collection);
+        await context.SaveChangesAsync();
+
+        var app = ctx.Render<App>();
+        navigation.NavigateTo("/Admin/Products/Editor");
+        var form = app.FindComponent<ProductEditor>();
+        await Set(form.FindComponent<RadzenTextBox>(), "Reading Light");
+        await Set(form.FindComponent<RadzenTextArea>(), "A clip-on light");
+        await Choose(form.FindComponent<RadzenDropDown<Guid>>(), books.Id);
+        await Choose(form.FindComponent<RadzenDropDown<Guid?>>(), (Guid?)collection.Id);
+
+        // A price of 0 is refused before anything is saved.
+        form.Find("form").Submit();
+        Assert.False(await context.Products.AnyAsync(p => p.Name == "Reading Light"));
+        Assert.Contains("Price", form.Find(".validation-message").TextContent);
+
+        await Set(form.FindComponent<RadzenNumeric<decimal>>(), 12.5m);
+        form.Find("form").Submit();
+        var light = await context.Products.AsNoTracking().SingleAsync(p => p.Name == "Reading Light");
+        Assert.Equal((12.5m, collection.Id), (light.Price, light.VariantCollectionId));
+        Assert.EndsWith($"/Admin/Products/Editor/{light.Id}", navigation.Uri);
+
+        var edit = app.FindComponent<ProductEditor>();
+        Assert.Contains("Edit: Reading Light", edit.Find("h2").TextContent);
+        await Set(edit.FindComponent<RadzenTextBox>(), "Reading Light XL");
+        edit.Find("form").Submit();
+        edit.WaitForAssertion(() => Assert.Contains("Edit: Reading Light XL", edit.Find("h2").TextContent));
+
+        edit.FindAll("button").Single(b => b.TextContent.Contains("Clone")).Click();
+        var copy = await context.Products.AsNoTracking().SingleAsync(p => p.Name == "Reading Light XL (Copy)");
+        Assert.EndsWith($"/Admin/Products/Editor/{copy.Id}", navigation.Uri);
+        Assert.Contains("Edit: Reading Light XL (Copy)", app.FindComponent<ProductEditor>().Find("h2").TextContent);
+
+        app.FindAll("button").Single(b => b.TextContent.Contains("Save + New")).Click();
+        Assert.EndsWith("/Admin/Products/Editor", navigation.Uri);
+        Assert.Equal("", app.Find("input.rz-textbox").GetAttribute("value") ?? "");
+
+        navigation.NavigateTo($"/Admin/Products/Editor/{Guid.NewGuid()}");
+        Assert.EndsWith("/Admin/Products", navigation.Uri);
+    }
+
+    [Fact]
+    public async Task ProductEditorUploadsAndDeletesPhotosThroughTheProductService()
+    {
+        using var factory = new ShopFactory();
+        using var scope = factory.Services.CreateScope();
+        using var ctx = Context(scope);
+        ctx.JSInterop.Setup<bool>("confirm", _ => true).SetResult(true);
+        var context = factory.Service<LittleShopContext>(scope);
+        var product = await context.Products.AsNoTracking().FirstAsync();
+
+        var edit = ctx.Render<ProductEditor>(p => p.Add(e => e.ProductId, product.Id));
+        var upload = edit.FindComponent<RadzenFileInput<string>>();
+        await edit.InvokeAsync(() => upload.Instance.Change.InvokeAsync("data:image/png;base64," + Convert.ToBase64String(new byte[] { 0x89, 0x50, 0x4E, 0x47 })));
+
+        var photo = await context.ProductPhotos.AsNoTracking().SingleAsync(p => p.ProductId == product.Id);
+        Assert.EndsWith("_photo.png", photo.FileName);
+        Assert.Equal(photo.FilePath, edit.Find("img").GetAttribute("src"));
+
+        edit.Find("button.btn-danger").Click();
+        Assert.False(await context.ProductPhotos.AnyAsync(p => p.ProductId == product.Id));
+        Assert.Empty(edit.FindAll("img"));
+    }
+
+    private static BunitContext Context(IServiceScope scope)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var admin = ctx.AddAuthorization();
+        admin.SetAuthorized(ShopFactory.AdminUser);
+        admin.SetPolicies("AdminOnly");
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        return ctx;
+    }
+
+    private static RenderFragment Editor(Type editor, Guid? productId) => builder =>
+    {
+        builder.OpenComponent(0, editor);
+        builder.AddAttribute(1, "ProductId", productId);
+        builder.CloseComponent();
+    };
+
+    private static Task Set<TComponent, TValue>(IRenderedComponent<TComponent> input, TValue value) where TComponent : Radzen.FormComponent<TValue> =>
+        input.InvokeAsync(() => input.Instance.ValueChanged.InvokeAsync(value));
+
+    private static Task Choose<TValue>(IRenderedComponent<RadzenDropDown<TValue>> input, TValue value) =>
+        input.InvokeAsync(() => input.Instance.ValueChanged.InvokeAsync(value));
+}
