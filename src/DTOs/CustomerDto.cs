@@ -1,14 +1,8 @@
 namespace LittleShop.DTOs;
 
-public class CustomerDto
+public class CustomerDto : CreateCustomerDto
 {
     public Guid Id { get; set; }
-    public long TelegramUserId { get; set; }
-    public string TelegramUsername { get; set; } = string.Empty;
-    public string TelegramDisplayName { get; set; } = string.Empty;
-    public string TelegramFirstName { get; set; } = string.Empty;
-    public string TelegramLastName { get; set; } = string.Empty;
-    public string? Email { get; set; }
     public string DisplayName { get; set; } = string.Empty;
     public string CustomerType { get; set; } = string.Empty;
     public int TotalOrders { get; set; }

@@ -2,19 +2,10 @@ using LittleShop.Enums;
 
 namespace LittleShop.DTOs;
 
-public class ProductDto
+public class ProductDto : CreateProductDto
 {
     public Guid Id { get; set; }
-    public string Name { get; set; } = string.Empty;
-    public string Description { get; set; } = string.Empty;
-    public decimal Price { get; set; }
-    public decimal Weight { get; set; }
-    public ProductWeightUnit WeightUnit { get; set; }
-    public int StockQuantity { get; set; }
-    public Guid CategoryId { get; set; }
     public string CategoryName { get; set; } = string.Empty;
-    public Guid? VariantCollectionId { get; set; }
-    public string? VariantsJson { get; set; }
     public bool IsActive { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
@@ -70,16 +61,10 @@ public class CreateProductPhotoDto
     public int DisplayOrder { get; set; }
 }
 
-public class ProductMultiBuyDto
+public class ProductMultiBuyDto : CreateProductMultiBuyDto
 {
     public Guid Id { get; set; }
-    public Guid ProductId { get; set; }
-    public string Name { get; set; } = string.Empty;
-    public string Description { get; set; } = string.Empty;
-    public int Quantity { get; set; }
-    public decimal Price { get; set; }
     public decimal PricePerUnit { get; set; }
-    public int SortOrder { get; set; }
     public bool IsActive { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
@@ -105,14 +90,9 @@ public class UpdateProductMultiBuyDto
     public bool? IsActive { get; set; }
 }
 
-public class ProductVariantDto
+public class ProductVariantDto : CreateProductVariantDto
 {
     public Guid Id { get; set; }
-    public Guid ProductId { get; set; }
-    public string Name { get; set; } = string.Empty;
-    public string VariantType { get; set; } = string.Empty;
-    public int SortOrder { get; set; }
-    public int StockLevel { get; set; }
     public bool IsActive { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
