@@ -1,7 +1,5 @@
-using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
-using System.Security.Cryptography;
 using LittleShop.Data;
 using LittleShop.DTOs;
 using LittleShop.Enums;
@@ -239,16 +237,16 @@ public class WatchedShop(StubsFixture stubs)
     /// </summary>
     public async Task SubscribeAdminAsync()
     {
+        // Stored directly, so LastUsedAt stays unset until a push reaches the stand-in.
         using var scope = Services.CreateScope();
         var context = Service<LittleShopContext>(scope);
-        using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var point = key.ExportParameters(false).Q;
+        var keys = OutsideServerTests.Subscription(_pushEndpoint);
         context.PushSubscriptions.Add(new PushSubscription
         {
             UserId = (await context.Users.SingleAsync()).Id,
-            Endpoint = _pushEndpoint,
-            P256DH = Base64Url.EncodeToString([4, .. point.X!, .. point.Y!]),
-            Auth = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16)),
+            Endpoint = keys.Endpoint,
+            P256DH = keys.P256DH,
+            Auth = keys.Auth,
             IsActive = true
         });
         await context.SaveChangesAsync();

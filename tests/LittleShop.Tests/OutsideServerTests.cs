@@ -169,7 +169,7 @@ public class OutsideServerTests : IClassFixture<StubsFixture>
             Assert.False(await factory.Service<ISilverPayService>(scope).ValidateWebhookAsync(payload, signature));
     }
 
-    private static PushSubscriptionDto Subscription(string endpoint)
+    internal static PushSubscriptionDto Subscription(string endpoint)
     {
         using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var point = key.ExportParameters(false).Q;
