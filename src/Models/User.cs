@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Identity;
 
 namespace LittleShop.Models;
@@ -13,4 +14,14 @@ public class User
 
     public bool CheckPassword(string password) =>
         new PasswordHasher<User>().VerifyHashedPassword(this, PasswordHash, password) != PasswordVerificationResult.Failed;
+
+    /// <summary>
+    /// What a signed-in user carries, by cookie or by token: every user is staff with the Admin role.
+    /// </summary>
+    public Claim[] Claims() => new[]
+    {
+        new Claim(ClaimTypes.NameIdentifier, Id.ToString()),
+        new Claim(ClaimTypes.Name, Username),
+        new Claim(ClaimTypes.Role, "Admin")
+    };
 }

@@ -39,12 +39,7 @@ public class AccountController : Controller
             return View();
         }
 
-        var identity = new ClaimsIdentity(new[]
-        {
-            new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()),
-            new Claim(ClaimTypes.Name, user.Username),
-            new Claim(ClaimTypes.Role, "Admin")
-        }, CookieAuthenticationDefaults.AuthenticationScheme);
+        var identity = new ClaimsIdentity(user.Claims(), CookieAuthenticationDefaults.AuthenticationScheme);
         await HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity));
 
         return LocalRedirect(Url.IsLocalUrl(returnUrl) ? returnUrl : "/Admin/Activity");
