@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using LittleShop.Data;
 using LittleShop.Models;
 using LittleShop.Enums;
+using LittleShop.Services;
 
 namespace LittleShop.Controllers;
 
@@ -12,11 +13,13 @@ public class BotController : ControllerBase
 {
     private readonly LittleShopContext _context;
     private readonly ILogger<BotController> _logger;
+    private readonly IBotActivityService _botActivityService;
 
-    public BotController(LittleShopContext context, ILogger<BotController> logger)
+    public BotController(LittleShopContext context, ILogger<BotController> logger, IBotActivityService botActivityService)
     {
         _context = context;
         _logger = logger;
+        _botActivityService = botActivityService;
     }
 
     [HttpPost("activity")]
@@ -68,6 +71,7 @@ public class BotController : ControllerBase
 
             _context.BotActivities.Add(botActivity);
             await _context.SaveChangesAsync();
+            await _botActivityService.BroadcastActivityAsync(botActivity);
 
             _logger.LogInformation("Tracked bot activity: {Type} by {User} on {Platform}", 
                 activity.ActivityType, activity.UserDisplayName, activity.Platform);

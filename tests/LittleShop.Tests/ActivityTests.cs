@@ -74,6 +74,23 @@ public class ActivityTests
     }
 
     [Fact]
+    public async Task ActivityPostedByABotIsPushedToTheHub()
+    {
+        using var factory = new ShopFactory();
+        await using var hub = Connect(factory, await factory.TokenAsync());
+        var pushed = Expect<BotActivityDto>(hub, "NewActivity");
+        var update = Expect<LiveActivitySummaryDto>(hub, "SummaryUpdate");
+        await hub.StartAsync();
+
+        var response = await factory.CreateClient().PostAsJsonAsync("/api/bot/activity",
+            new { sessionIdentifier = "s9", userDisplayName = "Cy", activityType = "ViewProduct", activityDescription = "Viewed a mug" });
+        response.EnsureSuccessStatusCode();
+
+        Assert.Equal(("Cy", "Viewed a mug", "TeleBot"), ((await pushed).UserDisplayName, (await pushed).ActivityDescription, (await pushed).BotName));
+        Assert.Equal((1, 1), ((await update).TotalActivitiesLast5Min, (await update).ProductViewsLast5Min));
+    }
+
+    [Fact]
     public async Task BotActivityLiveViewAndItsJsonAnswerOnSqlite()
     {
         using var factory = new ShopFactory();
