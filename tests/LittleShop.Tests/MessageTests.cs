@@ -42,6 +42,29 @@ public class MessageTests
     }
 
     [Fact]
+    public async Task ViewConversationShowsTheCustomersMessages()
+    {
+        using var factory = new ShopFactory();
+        OrderDto order, quietOrder;
+        using (var scope = factory.Services.CreateScope())
+        {
+            order = await WatchedShop.OrderShirtsAsync(scope, 6101, 1);
+            quietOrder = await WatchedShop.OrderShirtsAsync(scope, 6102, 1);
+            await factory.Service<ICustomerMessageService>(scope).CreateMessageAsync(new CreateCustomerMessageDto
+            {
+                CustomerId = order.CustomerId!.Value, OrderId = order.Id, Subject = "Your parcel", Content = "On its way"
+            });
+        }
+        var admin = await factory.AdminClientAsync();
+
+        var thread = await admin.GetStringAsync($"/Admin/Messages/Customer?customerId={order.CustomerId}");
+        Assert.Contains("Buyer 6101", thread);
+        Assert.Contains("On its way", thread);
+        Assert.Contains("No messages yet.", await admin.GetStringAsync($"/Admin/Messages/Customer?customerId={quietOrder.CustomerId}"));
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/Admin/Messages/Customer?customerId={Guid.NewGuid()}")).StatusCode);
+    }
+
+    [Fact]
     public async Task MessagesAreListedAndPendingOnesAreDueUnexpiredByPriorityUntilMarked()
     {
         using var factory = new ShopFactory();

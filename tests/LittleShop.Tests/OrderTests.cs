@@ -44,6 +44,25 @@ public class OrderTests : IClassFixture<StubsFixture>
     }
 
     [Fact]
+    public async Task OrdersListOpensEachOrderAndEditPostsItsFieldsToUpdateStatus()
+    {
+        using var factory = new ShopFactory();
+        var admin = await factory.AdminClientAsync();
+        using var scope = factory.Services.CreateScope();
+        var orders = await factory.Service<LittleShopContext>(scope).Orders.ToListAsync();
+
+        var list = await admin.GetStringAsync("/Admin/Orders");
+        Assert.All(orders, o => Assert.Contains($"/Admin/Orders/Details/{o.Id}", list));
+
+        var order = orders.First(o => o.Status == OrderStatus.Shipped);
+        var edit = await admin.GetStringAsync($"/Admin/Orders/Edit/{order.Id}");
+        Assert.Contains($"action=\"/Admin/Orders/UpdateStatus/{order.Id}\"", edit);
+        Assert.Contains("<option value=\"7\" selected=\"selected\">Shipped</option>", edit);
+        Assert.Contains($"value=\"{order.TrackingNumber}\"", edit);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/Admin/Orders/Edit/{Guid.NewGuid()}")).StatusCode);
+    }
+
+    [Fact]
     public async Task UpdateStatusFormRecordsTheSaleDeductsStockAndNotifies()
     {
         using var factory = new WatchedShop(_stubs);

@@ -47,11 +47,31 @@ public class ProductEditorTests
         edit.Find("button.btn-success").Click();
         Assert.EndsWith(route, navigation.Uri);
 
+        // Hosted without a router, Cancel must load the products list as a page.
+        edit.FindAll("button").Single(b => b.TextContent.Contains("Cancel")).Click();
+        Assert.EndsWith("/Admin/Products", navigation.Uri);
+        Assert.True(((Bunit.TestDoubles.BunitNavigationManager)navigation).History.First().Options.ForceLoad);
+
         // The page that hosts the editor shows the product to a signed-in admin.
         var admin = await factory.AdminClientAsync();
         var page = await admin.GetStringAsync($"{route}/{lamp.Id}");
         Assert.Contains("value=\"Desk Lamp\"", page);
         Assert.Contains("_framework/blazor.server.js", page);
+    }
+
+    [Fact]
+    public async Task ProductsListOpensEachProductInTheEditorWithItsIcons()
+    {
+        using var factory = new ShopFactory();
+        var admin = await factory.AdminClientAsync();
+        using var scope = factory.Services.CreateScope();
+        var products = await factory.Service<LittleShopContext>(scope).Products.ToListAsync();
+
+        var list = await admin.GetStringAsync("/Admin/Products");
+        Assert.All(products, p => Assert.Contains($"/Admin/Products/Editor/{p.Id}", list));
+        Assert.Contains("href=\"/Admin/Products/Editor\"", list);
+        Assert.Contains("/lib/fontawesome/css/all.min.css", list);
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await admin.GetAsync("/lib/fontawesome/webfonts/fa-solid-900.woff2")).StatusCode);
     }
 
     [Fact]

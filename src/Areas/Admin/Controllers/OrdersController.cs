@@ -6,7 +6,8 @@ using Microsoft.AspNetCore.Mvc;
 namespace LittleShop.Areas.Admin.Controllers;
 
 /// <summary>
-/// The order details page that push notifications link to, and its Update Status form.
+/// The orders list, the order details page that push notifications link to, and the Update Status
+/// form that the details and edit pages post.
 /// </summary>
 [Area("Admin")]
 [Authorize(Policy = "AdminOnly")]
@@ -17,6 +18,21 @@ public class OrdersController : Controller
     public OrdersController(IOrderService orderService)
     {
         _orderService = orderService;
+    }
+
+    public async Task<IActionResult> Index()
+    {
+        return View(await _orderService.GetAllOrdersAsync());
+    }
+
+    public async Task<IActionResult> Edit(Guid id)
+    {
+        var order = await _orderService.GetOrderByIdAsync(id);
+        if (order == null)
+        {
+            return NotFound();
+        }
+        return View(order);
     }
 
     public async Task<IActionResult> Details(Guid id)

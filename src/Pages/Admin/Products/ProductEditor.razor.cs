@@ -83,7 +83,7 @@ public class ProductEditor : ComponentBase
         var product = await ProductService.GetProductByIdAsync(productId);
         if (product == null)
         {
-            Navigation.NavigateTo("/Admin/Products");
+            Navigation.NavigateTo("/Admin/Products", forceLoad: true);
             return;
         }
         
@@ -787,7 +787,7 @@ public class ProductEditor : ComponentBase
         builder.AddComponentParameter(8, "Icon", "arrow_back");
         builder.AddComponentParameter(9, "ButtonStyle", ButtonStyle.Secondary);
         // Leaving this way discards unsaved edits without a prompt.
-        builder.AddComponentParameter(10, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => Navigation.NavigateTo("/Admin/Products")));
+        builder.AddComponentParameter(10, "Click", EventCallback.Factory.Create<MouseEventArgs>(this, () => Navigation.NavigateTo("/Admin/Products", forceLoad: true)));
         builder.CloseComponent();
         
         builder.OpenElement(11, "div");

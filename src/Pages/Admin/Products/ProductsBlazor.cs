@@ -177,7 +177,7 @@ public class ProductsBlazor : ComponentBase
     private void OnCancel()
     {
         // Leaves the Blazor routes for the list page at a different path.
-        Navigation.NavigateTo("/Admin/Products");
+        Navigation.NavigateTo("/Admin/Products", forceLoad: true);
     }
 
     private async Task CreateQuickMultiBuy(int quantity, decimal discountPercent)

@@ -180,7 +180,7 @@ namespace LittleShop.Areas.Admin.Components.Products
 
         private void OnCancel()
         {
-            Navigation.NavigateTo("/Admin/Products");
+            Navigation.NavigateTo("/Admin/Products", forceLoad: true);
         }
 
         private async Task CreateQuickMultiBuy(int quantity, decimal discountPercent)
