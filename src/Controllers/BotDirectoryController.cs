@@ -43,7 +43,7 @@ public class BotDirectoryController : Controller
     [HttpGet("/bots/qr/{id}")]
     public async Task<IActionResult> GetQRCode(Guid id)
     {
-        var bot = await _context.Bots.FirstOrDefaultAsync(b => b.Id == id && b.Status == Enums.BotStatus.Active);
+        var bot = await _context.Bots.FirstOrDefaultAsync(b => b.Id == id && b.Status == Enums.BotStatus.Active && b.IsActive);
         if (bot == null)
             return NotFound();
 
@@ -67,7 +67,7 @@ public class BotDirectoryController : Controller
     {
         try
         {
-            var json = System.Text.Json.JsonDocument.Parse(settings);
+            using var json = System.Text.Json.JsonDocument.Parse(settings);
             if (json.RootElement.TryGetProperty("telegram_username", out var element))
             {
                 return element.GetString();

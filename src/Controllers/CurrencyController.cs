@@ -34,14 +34,12 @@ public class CurrencyController : ControllerBase
             // Markers of test currencies
             var testCurrencies = new[] { "TBTC", "TETH", "TLTC", "TESTBTC", "TESTNET" };
             
-            // A coin counts as a test coin if it contains any marker, or if its code starts with
-            // "T". For example, "TBTC" and "TRX" are both treated as test coins and need a
-            // setting, while "BTC" does not.
+            // A coin counts as a test coin if it contains any marker. For example, "TBTC" is a
+            // test coin and needs a setting, while "BTC" and "TRX" do not.
             foreach (var currency in supportedCurrencies)
             {
                 // Check if this is a test currency
-                var isTestCurrency = testCurrencies.Any(tc => currency.Contains(tc, StringComparison.OrdinalIgnoreCase) || 
-                                                             currency.StartsWith("T", StringComparison.OrdinalIgnoreCase));
+                var isTestCurrency = testCurrencies.Any(tc => currency.Contains(tc, StringComparison.OrdinalIgnoreCase));
                 
                 if (isTestCurrency)
                 {

@@ -1,14 +1,16 @@
 using LittleShop.Services;
 using LittleShop.Enums;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace LittleShop.Controllers;
 
 /// <summary>
-/// Test controller for SilverPAY integration
+/// Test controller for SilverPAY integration, for admins with a Bearer token
 /// </summary>
 [ApiController]
 [Route("api/silverpay-test")]
+[Authorize(AuthenticationSchemes = "Bearer", Policy = "AdminOnly")]
 public class SilverPayTestController : ControllerBase
 {
     private readonly ISilverPayService _silverPayService;

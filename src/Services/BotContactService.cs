@@ -160,7 +160,9 @@ public class BotContactService : IBotContactService
                     Notes = $"Migrated from bot {fromBotId} on {DateTime.UtcNow:yyyy-MM-dd}"
                 };
 
-                await _context.BotContacts.AddAsync(recoveredContact);
+                // A user who already has a contact on the target bot keeps that one
+                if (!await _context.BotContacts.AnyAsync(c => c.BotId == toBotId && c.TelegramUserId == contact.TelegramUserId))
+                    await _context.BotContacts.AddAsync(recoveredContact);
 
                 // Mark original contact as migrated
                 contact.Status = ContactStatus.Migrated;

@@ -145,27 +145,29 @@ public class CryptoPaymentService : ICryptoPaymentService
         payment.PaidAmount = amount;
         payment.TransactionHash = transactionHash;
 
-        // Set timestamps based on status
+        // Set timestamps based on status; only the first confirmation moves a pending order on
+        var orderPaid = false;
         if (status == PaymentStatus.Paid || (status == PaymentStatus.Completed && confirmations >= 3))
         {
-            payment.PaidAt = DateTime.UtcNow;
+            payment.PaidAt ??= DateTime.UtcNow;
             
             // Update order status
             var order = await _context.Orders
                 .Include(o => o.Customer)
                 .FirstOrDefaultAsync(o => o.Id == payment.OrderId);
                 
-            if (order != null)
+            if (order != null && order.Status == OrderStatus.PendingPayment)
             {
                 order.Status = OrderStatus.PaymentReceived;
                 order.PaidAt = DateTime.UtcNow;
+                orderPaid = true;
             }
         }
 
         await _context.SaveChangesAsync();
         
-        // Send notifications for confirmed payments
-        if (status == PaymentStatus.Paid || status == PaymentStatus.Completed)
+        // Send notifications when this webhook marked the order paid
+        if (orderPaid)
         {
             await SendPaymentConfirmedNotification(payment.OrderId, amount);
         }
@@ -176,10 +178,11 @@ public class CryptoPaymentService : ICryptoPaymentService
         return true;
     }
     
-    // Legacy method for compatibility - delegates to SilverPAY
+    // Legacy method for compatibility - delegates to SilverPAY. Its reports carry no confirmation
+    // count and a Completed one is final, so it passes the three confirmations that need.
     public async Task<bool> ProcessPaymentWebhookAsync(string invoiceId, PaymentStatus status, decimal amount, string transactionHash = null)
     {
-        return await ProcessSilverPayWebhookAsync(invoiceId, status, amount, transactionHash, 0);
+        return await ProcessSilverPayWebhookAsync(invoiceId, status, amount, transactionHash, 3);
     }
 
 

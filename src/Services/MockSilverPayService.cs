@@ -216,7 +216,7 @@ public class MockSilverPayService : ISilverPayService
             { CryptoCurrency.LTC, 0.0098m },     // ~0.0098 LTC per £1
             { CryptoCurrency.XMR, 0.0045m },     // ~0.0045 XMR per £1
             { CryptoCurrency.DASH, 0.025m },     // ~0.025 DASH per £1
-            { CryptoCurrency.DOGE, 9.8m },       // ~9.8 DOGE per £1
+            { CryptoCurrency.DOGE, 7.8m },       // ~7.8 DOGE per £1
             { CryptoCurrency.ZEC, 0.018m },      // ~0.018 ZEC per £1
             { CryptoCurrency.USDT, 1.25m }       // ~1.25 USDT per £1
         };
@@ -273,9 +273,7 @@ public class MockSilverPayService : ISilverPayService
         {
             using var httpClient = new HttpClient();
             
-            // The field names here are the same ones ParseWebhookAsync reads, except "address",
-            // which this payload leaves out. Feeding it back to the parser therefore throws, and
-            // the parser returns null.
+            // The field names here are the same ones ParseWebhookAsync reads.
             var payload = new
             {
                 @event = "payment.confirmed",
@@ -283,6 +281,7 @@ public class MockSilverPayService : ISilverPayService
                 external_id = order.ExternalId,
                 status = "confirmed",
                 amount = order.Amount,
+                address = order.PaymentAddress,
                 currency = order.Currency,
                 tx_hash = order.TransactionHash,
                 confirmations = 1,

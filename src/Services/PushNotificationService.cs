@@ -8,7 +8,7 @@ using System.Text.Json;
 
 namespace LittleShop.Services;
 
-public class PushNotificationService : IPushNotificationService
+public class PushNotificationService : IPushNotificationService, IDisposable
 {
     private readonly LittleShopContext _context;
     private readonly IConfiguration _configuration;
@@ -33,6 +33,9 @@ public class PushNotificationService : IPushNotificationService
 
         _webPushClient = new WebPushClient();
     }
+
+    // The scope that resolved the service disposes it, and with it the push client's HTTP handler.
+    public void Dispose() => _webPushClient.Dispose();
 
     public string GetVapidPublicKey()
     {

@@ -112,11 +112,12 @@ namespace LittleShop.Services
                 {
                     BotId = botId,
                     BotToken = botToken,
-                    IsRunning = false
+                    IsRunning = true,
+                    StartedAt = DateTime.UtcNow
                 };
 
-                // The TryAdd result is ignored, so a duplicate id still returns true. New
-                // instances start with IsRunning false, so GetActiveBotCount does not count them.
+                // The TryAdd result is ignored, so a duplicate id still returns true. A checked
+                // bot starts running, so GetActiveBotCount counts it until it is removed.
                 _activeBots.TryAdd(botId, botInstance);
 
                 _logger.LogInformation("✅ Bot {BotId} added successfully", botId);

@@ -19,13 +19,18 @@ public class AdminScreenTests : IClassFixture<StubsFixture>
         var admin = await factory.AdminClientAsync();
         var page = await admin.GetStringAsync("/Admin/SystemSettings");
         Assert.Contains("name=\"TestCurrencies[TBTC]\"", page);
+        using (var scope = factory.Services.CreateScope())
+            await factory.Service<ISystemSettingsService>(scope).SetSettingAsync("SilverPay.BaseUrl", "https://pay.example.com/");
 
         async Task<(bool, bool)> PostAsync(params (string Key, string Value)[] fields)
         {
             var form = fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value))
                 .Append(new("__RequestVerificationToken", ShopFactory.AntiforgeryToken(page)));
             var response = await admin.PostAsync("/Admin/SystemSettings/UpdateTestCurrencies", new FormUrlEncodedContent(form));
-            Assert.Contains("Test currency settings updated successfully", await response.Content.ReadAsStringAsync());
+            // The page after the save still shows the stored gateway settings.
+            var saved = await admin.GetStringAsync(response.Headers.Location!.OriginalString);
+            Assert.Contains("Test currency settings updated successfully", saved);
+            Assert.Contains("value=\"https://pay.example.com/\"", saved);
             using var scope = factory.Services.CreateScope();
             var settings = factory.Service<ISystemSettingsService>(scope);
             return (await settings.IsTestCurrencyEnabledAsync("TBTC"), await settings.IsTestCurrencyEnabledAsync("TLTC"));

@@ -118,8 +118,9 @@ public class OutsideServerTests : IClassFixture<StubsFixture>
         Assert.False(await manager.AddBotAsync(bad, "not-a-token"));
         Assert.True(await manager.UpdateBotSettingsAsync(good));
         Assert.False(await manager.UpdateBotSettingsAsync(bad));
-        Assert.Equal(0, await manager.GetActiveBotCount());
+        Assert.Equal(1, await manager.GetActiveBotCount());
         Assert.True(await manager.RemoveBotAsync(good));
+        Assert.Equal(0, await manager.GetActiveBotCount());
         Assert.False(await manager.RemoveBotAsync(good));
         Assert.False(await manager.UpdateBotSettingsAsync(good));
     }

@@ -1,4 +1,5 @@
 using LittleShop.Data;
+using LittleShop.DTOs;
 using LittleShop.Enums;
 using LittleShop.Services;
 using Microsoft.EntityFrameworkCore;
@@ -60,15 +61,34 @@ public class PaymentTests : IClassFixture<StubsFixture>
         var order = await WatchedShop.OrderShirtsAsync(scope, 8002, 1);
         var payment = await service.CreatePaymentAsync(order.Id, CryptoCurrency.LTC);
         await factory.SubscribeAdminAsync();
+        var orders = factory.Service<IOrderService>(scope);
+        int Messages() => factory.Sent.Count(s => s == "POST /api/messages/send OK");
+
+        // Completed with too few confirmations neither marks the order paid nor tells anyone.
+        Assert.True(await service.ProcessSilverPayWebhookAsync(payment.SilverPayOrderId!, PaymentStatus.Completed, payment.RequiredAmount, "0xabc", 1));
+        Assert.Equal((OrderStatus.PendingPayment, 0), ((await orders.GetOrderByIdAsync(order.Id))!.Status, Messages()));
 
         Assert.True(await service.ProcessSilverPayWebhookAsync(payment.SilverPayOrderId!, PaymentStatus.Paid, payment.RequiredAmount, "0xabc", 1));
         Assert.False(await service.ProcessSilverPayWebhookAsync("unknown", PaymentStatus.Paid, 1m));
 
         var status = await service.GetPaymentStatusAsync(payment.Id);
         Assert.Equal((PaymentStatus.Paid, payment.RequiredAmount, true), (status.Status, status.PaidAmount, status.PaidAt.HasValue));
-        var paid = (await factory.Service<IOrderService>(scope).GetOrderByIdAsync(order.Id))!;
+        var paid = (await orders.GetOrderByIdAsync(order.Id))!;
         Assert.Equal((OrderStatus.PaymentReceived, true), (paid.Status, paid.PaidAt.HasValue));
-        Assert.Contains("POST /api/messages/send OK", factory.Sent);
+        Assert.Equal(1, Messages());
         Assert.True(await factory.PushedAsync());
+
+        // A later Completed report leaves an accepted order where it is, and tells no one again.
+        Assert.True(await orders.AcceptOrderAsync(order.Id, "admin", new AcceptOrderDto()));
+        var sent = Messages();
+        Assert.True(await service.ProcessSilverPayWebhookAsync(payment.SilverPayOrderId!, PaymentStatus.Completed, payment.RequiredAmount, "0xabc", 3));
+        var accepted = (await orders.GetOrderByIdAsync(order.Id))!;
+        Assert.Equal((OrderStatus.Accepted, paid.PaidAt, sent), (accepted.Status, accepted.PaidAt, Messages()));
+
+        // The legacy report's Completed is final.
+        var second = await WatchedShop.OrderShirtsAsync(scope, 8003, 1);
+        var legacy = await service.CreatePaymentAsync(second.Id, CryptoCurrency.LTC);
+        Assert.True(await service.ProcessPaymentWebhookAsync(legacy.SilverPayOrderId!, PaymentStatus.Completed, legacy.RequiredAmount));
+        Assert.Equal(OrderStatus.PaymentReceived, (await orders.GetOrderByIdAsync(second.Id))!.Status);
     }
 }

@@ -5,6 +5,8 @@ using LittleShop.Data;
 using LittleShop.Enums;
 using LittleShop.Models;
 using LittleShop.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -113,7 +115,8 @@ public class PublicApiTests : IClassFixture<StubsFixture>
     public async Task SilverPayTestEndpointsReachTheGateway()
     {
         using var factory = ShopFactory.WithStubs(_stubs);
-        var client = factory.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await factory.CreateClient().GetAsync("/api/silverpay-test/connection")).StatusCode);
+        var client = await TokenClientAsync(factory);
 
         var connection = await client.GetFromJsonAsync<JsonElement>("/api/silverpay-test/connection");
         Assert.Equal("Success", connection.GetProperty("connection").GetString());
@@ -138,19 +141,36 @@ public class PublicApiTests : IClassFixture<StubsFixture>
     {
         using (var factory = ShopFactory.WithStubs(_stubs, new() { ["SilverPay:UseMockService"] = "true" }))
         {
-            var client = factory.CreateClient();
+            var client = await TokenClientAsync(factory);
             var created = await CreateTestOrderAsync(client);
             var order = await client.GetFromJsonAsync<JsonElement>($"/api/silverpay-test/order/{created.GetProperty("orderId").GetString()}");
             Assert.Equal("ETH", order.GetProperty("currency").GetString());
             Assert.Equal(3100m, (await client.GetFromJsonAsync<JsonElement>("/api/silverpay-test/exchange-rate?crypto=ETH")).GetProperty("rate").GetDecimal());
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/silverpay-test/exchange-rate?crypto=TBTC")).StatusCode);
+
+            // The mock confirms the order a few seconds later with a webhook that it can parse itself.
+            var webhook = new TaskCompletionSource<string>();
+            await using var receiver = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            receiver.MapPost("/webhook", async (HttpRequest request) => webhook.TrySetResult(await new StreamReader(request.Body).ReadToEndAsync()));
+            await receiver.StartAsync();
+            var response = await client.PostAsJsonAsync("/api/silverpay-test/create-order", new { amount = 25m, currency = (int)CryptoCurrency.DOGE, webhookUrl = receiver.Urls.First() + "/webhook" });
+            var doge = await response.Content.ReadFromJsonAsync<JsonElement>();
+            var notification = await ((MockSilverPayService)factory.Services.GetRequiredService<ISilverPayService>()).ParseWebhookAsync(await webhook.Task.WaitAsync(TimeSpan.FromSeconds(20)));
+            Assert.Equal((doge.GetProperty("orderId").GetString(), doge.GetProperty("paymentAddress").GetString()), (notification?.OrderId, notification?.Address));
         }
 
         using (var factory = ShopFactory.WithStubs(_stubs, new() { ["PaymentProvider:UseSilverPay"] = "false" }))
         {
-            var response = await factory.CreateClient().PostAsJsonAsync("/api/silverpay-test/create-order", new { amount = 25m, currency = (int)CryptoCurrency.ETH });
+            var response = await (await TokenClientAsync(factory)).PostAsJsonAsync("/api/silverpay-test/create-order", new { amount = 25m, currency = (int)CryptoCurrency.ETH });
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         }
+    }
+
+    private static async Task<HttpClient> TokenClientAsync(ShopFactory factory)
+    {
+        var client = factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new("Bearer", await factory.TokenAsync());
+        return client;
     }
 
     private static async Task<JsonElement> CreateTestOrderAsync(HttpClient client)

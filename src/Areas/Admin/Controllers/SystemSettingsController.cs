@@ -84,17 +84,15 @@ namespace LittleShop.Areas.Admin.Controllers
                     }
                 }
 
-                ViewBag.Success = "Test currency settings updated successfully";
-                // This renders the view directly instead of redirecting, so the page shows only
-                // the posted model: the SilverPay section comes back with its default empty
-                // values, not the stored ones.
-                return View("Index", model);
+                // A redirect follows, so Index shows the stored SilverPay settings beside the switches.
+                TempData["Success"] = "Test currency settings updated successfully";
+                return RedirectToAction("Index");
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error updating test currency settings");
-                ViewBag.Error = "Failed to update test currency settings";
-                return View("Index", model);
+                TempData["Error"] = "Failed to update test currency settings";
+                return RedirectToAction("Index");
             }
         }
 
