@@ -1,4 +1,5 @@
 using LittleShop.Enums;
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -357,7 +358,7 @@ public class SilverPayService : ISilverPayService
 
     /// <summary>
     /// The gateway sends "amount" and "crypto_amount" as strings. The computed properties parse
-    /// them, and JsonIgnore keeps them out of serialization.
+    /// them with the invariant culture, and JsonIgnore keeps them out of serialization.
     /// </summary>
     private class SilverPayApiResponse
     {
@@ -371,7 +372,7 @@ public class SilverPayService : ISilverPayService
         public string AmountString { get; set; } = string.Empty;
         
         [JsonIgnore]
-        public decimal Amount => decimal.TryParse(AmountString, out var result) ? result : 0m;
+        public decimal Amount => decimal.TryParse(AmountString, NumberStyles.Number, CultureInfo.InvariantCulture, out var result) ? result : 0m;
         
         [JsonPropertyName("currency")]
         public string Currency { get; set; } = string.Empty;
@@ -401,7 +402,7 @@ public class SilverPayService : ISilverPayService
         public string? CryptoAmountString { get; set; }
         
         [JsonIgnore]
-        public decimal? CryptoAmount => decimal.TryParse(CryptoAmountString, out var result) ? result : null;
+        public decimal? CryptoAmount => decimal.TryParse(CryptoAmountString, NumberStyles.Number, CultureInfo.InvariantCulture, out var result) ? result : null;
         
         [JsonPropertyName("tx_hash")]
         public string? TransactionHash { get; set; }

@@ -20,6 +20,8 @@ public class PaymentTests : IClassFixture<StubsFixture>
         using var scope = factory.Services.CreateScope();
         var service = factory.Service<ICryptoPaymentService>(scope);
         var order = await WatchedShop.OrderShirtsAsync(scope, 8001, 2);
+        // The gateway's amounts read the same on a host whose culture writes decimals with a comma.
+        System.Globalization.CultureInfo.CurrentCulture = new("de-DE");
 
         var payment = await service.CreatePaymentAsync(order.Id, CryptoCurrency.BTC);
         Assert.StartsWith("bc1q", payment.WalletAddress);
