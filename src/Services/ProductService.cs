@@ -305,8 +305,10 @@ namespace LittleShop.Services
 
             if (photo == null) return false;
 
-            var filePath = Path.Combine(_environment.WebRootPath, photo.FilePath.TrimStart('/'));
-            if (File.Exists(filePath))
+            // Only a file inside uploads/products is deleted: a photo added by URL may name any path.
+            var uploadsPath = Path.GetFullPath(Path.Combine(_environment.WebRootPath ?? "wwwroot", "uploads", "products"));
+            var filePath = Path.GetFullPath(Path.Combine(_environment.WebRootPath ?? "wwwroot", photo.FilePath.TrimStart('/')));
+            if (filePath.StartsWith(uploadsPath + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(filePath))
             {
                 File.Delete(filePath);
             }

@@ -76,5 +76,13 @@ public class ProductServiceTests
         Assert.False(File.Exists(stored));
         Assert.False(await products.RemoveProductPhotoAsync(Guid.NewGuid(), pinned!.Id));
         Assert.Equal(2, (await products.GetProductByIdAsync(product.Id))!.Photos.Count);
+
+        // A URL photo naming a site file outside uploads/products leaves that file in place.
+        var logo = await products.AddProductPhotoAsync(new CreateProductPhotoDto { ProductId = product.Id, PhotoUrl = "/uploads/logo.png" });
+        var logoFile = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(stored))!, "logo.png");
+        await File.WriteAllBytesAsync(logoFile, bytes);
+        Assert.True(await products.RemoveProductPhotoAsync(product.Id, logo!.Id));
+        Assert.True(File.Exists(logoFile));
+        File.Delete(logoFile);
     }
 }
