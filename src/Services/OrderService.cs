@@ -282,8 +282,10 @@ namespace LittleShop.Services
                 order.ShippedAt = DateTime.UtcNow;
             }
             
-            // Record sales ledger when payment is received (fulfilled sale)
-            if (updateOrderStatusDto.Status == OrderStatus.PaymentReceived && previousStatus != OrderStatus.PaymentReceived)
+            // Record sales ledger when payment is received (fulfilled sale), once per order: an
+            // order set back to PaymentReceived, e.g. from Accepted or OnHold, already has its sale.
+            if (updateOrderStatusDto.Status == OrderStatus.PaymentReceived && previousStatus != OrderStatus.PaymentReceived
+                && !await _context.SalesLedgers.AnyAsync(sl => sl.OrderId == order.Id))
             {
                 await RecordSalesLedgerAsync(order);
                 

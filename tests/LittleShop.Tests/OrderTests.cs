@@ -81,6 +81,11 @@ public class OrderTests : IClassFixture<StubsFixture>
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Equal($"/Admin/Orders/Details/{order.Id}", response.Headers.Location!.OriginalString);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync($"/Admin/Orders/UpdateStatus/{Guid.NewGuid()}", new FormUrlEncodedContent(form))).StatusCode);
+        // Accepted, then back to PaymentReceived: the sale is not recorded nor the stock deducted again.
+        form["Status"] = "2";
+        await admin.PostAsync($"/Admin/Orders/UpdateStatus/{order.Id}", new FormUrlEncodedContent(form));
+        form["Status"] = "1";
+        await admin.PostAsync($"/Admin/Orders/UpdateStatus/{order.Id}", new FormUrlEncodedContent(form));
 
         using (var scope = factory.Services.CreateScope())
         {
