@@ -531,10 +531,11 @@ namespace LittleShop.Services
 
         public async Task<bool> PutOnHoldAsync(Guid id, string userName, PutOnHoldDto holdDto)
         {
-            // Any status except OnHold can be put on hold, including Cancelled and Delivered. The
-            // order is loaded without Customer and no notification is sent.
+            // Only an order not yet dispatched can be put on hold, as RemoveFromHoldAsync returns
+            // it to its step from the order's stamps. The order is loaded without Customer and no
+            // notification is sent.
             var order = await _context.Orders.FindAsync(id);
-            if (order == null || order.Status == OrderStatus.OnHold)
+            if (order == null || order.Status is not (OrderStatus.PendingPayment or OrderStatus.PaymentReceived or OrderStatus.Accepted or OrderStatus.Packing))
             {
                 return false;
             }
@@ -565,7 +566,8 @@ namespace LittleShop.Services
                 return false;
             }
 
-            // Determine which status to return to based on assignment
+            // Determine which status to return to based on assignment. Payment is stamped by the
+            // payment webhook (PaidAt) or recorded in the sales ledger by UpdateOrderStatusAsync.
             if (order.AcceptedAt != null && order.PackingStartedAt != null)
             {
                 order.Status = OrderStatus.Packing;
@@ -574,9 +576,13 @@ namespace LittleShop.Services
             {
                 order.Status = OrderStatus.Accepted;
             }
-            else
+            else if (order.PaidAt != null || await _context.SalesLedgers.AnyAsync(sl => sl.OrderId == order.Id))
             {
                 order.Status = OrderStatus.PaymentReceived;
+            }
+            else
+            {
+                order.Status = OrderStatus.PendingPayment;
             }
 
             // Clearing the hold fields lets a later hold record its own time and reason.

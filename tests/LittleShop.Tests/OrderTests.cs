@@ -216,6 +216,7 @@ public class OrderTests : IClassFixture<StubsFixture>
 
         Assert.False(await service.AcceptOrderAsync(id, "admin", new()));
         Assert.False(await service.RemoveFromHoldAsync(id, "admin"));
+        await HoldAndReleaseAsync(OrderStatus.PendingPayment);
         await service.UpdateOrderStatusAsync(id, new() { Status = OrderStatus.PaymentReceived });
         await HoldAndReleaseAsync(OrderStatus.PaymentReceived);
         Assert.False(await service.StartPackingAsync(id, "packer", new()));
@@ -228,6 +229,7 @@ public class OrderTests : IClassFixture<StubsFixture>
         Assert.False(await service.MarkDeliveredAsync(id, new()));
         Assert.True(await service.DispatchOrderAsync(id, "packer", new() { TrackingNumber = "RM2GB", EstimatedDeliveryDays = 5 }));
         Assert.True(await service.MarkDeliveredAsync(id, new()));
+        Assert.False(await service.PutOnHoldAsync(id, "admin", new()));
 
         var order = (await service.GetOrderByIdAsync(id))!;
         Assert.Equal((OrderStatus.Delivered, "admin", "packer", "RM2GB", "Checked"),
