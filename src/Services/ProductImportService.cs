@@ -191,10 +191,10 @@ public class ProductImportService : IProductImportService
                 CategoryId = categoryId
             };
 
-            // If an offer or photo below throws, the product is already in ImportedProducts while
-            // the row is still counted in FailedImports.
+            // The product, its offers and photos are saved in one transaction (the services share
+            // this context), so a row whose offer or photo throws keeps nothing and lists nothing.
+            using var transaction = await _context.Database.BeginTransactionAsync();
             var product = await _productService.CreateProductAsync(createProductDto);
-            result.ImportedProducts.Add(product);
 
             // Import multibuy variations if provided
             if (!string.IsNullOrEmpty(importDto.Variations))
@@ -208,6 +208,8 @@ public class ProductImportService : IProductImportService
                 await ImportProductPhotosAsync(product.Id, importDto.PhotoUrls);
             }
 
+            await transaction.CommitAsync();
+            result.ImportedProducts.Add(product);
             result.SuccessfulImports++;
         }
         catch (Exception ex)
@@ -229,10 +231,10 @@ public class ProductImportService : IProductImportService
         
         for (int i = 0; i < variations.Length; i++)
         {
-            // Empty parts are removed, so "Pack::5" shifts the price into the quantity slot.
-            // Entries with fewer than three parts are skipped without an error, but SortOrder
-            // still uses the entry's index. For example, "Single Item:1:29.99;Twin Pack:2:55.00"
-            // gives two offers with SortOrder 0 and 1.
+            // Empty parts are removed, so "Pack::5:x" shifts the price into the quantity slot.
+            // An entry with fewer than three parts fails the row. SortOrder is the entry's index.
+            // For example, "Single Item:1:29.99;Twin Pack:2:55.00" gives two offers with
+            // SortOrder 0 and 1.
             var parts = variations[i].Split(':', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length >= 3)
             {
@@ -247,6 +249,10 @@ public class ProductImportService : IProductImportService
                 };
 
                 await _productService.CreateProductMultiBuyAsync(createMultiBuyDto);
+            }
+            else
+            {
+                throw new FormatException($"Invalid offer: {variations[i]} (expected Name:Qty:Price)");
             }
         }
     }
