@@ -312,16 +312,18 @@ public class ProductImportService : IProductImportService
             // Build variations string
             var variations = string.Join(";", product.MultiBuys
                 .OrderBy(v => v.SortOrder)
-                .Select(v => $"{v.Name}:{v.Quantity}:{v.Price:F2}"));
+                .Select(v => FormattableString.Invariant($"{v.Name}:{v.Quantity}:{v.Price:F2}")));
             
             // Build photo URLs string
             var photoUrls = string.Join(";", product.Photos
                 .OrderBy(p => p.SortOrder)
                 .Select(p => p.FilePath));
             
-            // Text fields are wrapped in quotes so embedded commas survive re-import. IsActive is
-            // lower-cased to match the template, and F2 writes 55 as 55.00.
-            var line = $"\"{product.Name}\",\"{product.Description}\",{product.Price:F2},{product.Weight:F2},{product.WeightUnit},{product.StockQuantity},\"{product.CategoryName}\",{product.IsActive.ToString().ToLower()},\"{variations}\",\"{photoUrls}\"";
+            // Text fields are wrapped in quotes so embedded commas survive re-import, and quotes in
+            // the name and description are doubled so they keep the columns. IsActive is
+            // lower-cased to match the template, and F2 writes 55 as 55.00 with the invariant
+            // culture's point, which the import parses.
+            var line = FormattableString.Invariant($"\"{product.Name.Replace("\"", "\"\"")}\",\"{product.Description.Replace("\"", "\"\"")}\",{product.Price:F2},{product.Weight:F2},{product.WeightUnit},{product.StockQuantity},\"{product.CategoryName}\",{product.IsActive.ToString().ToLower()},\"{variations}\",\"{photoUrls}\"");
             sb.AppendLine(line);
         }
 
