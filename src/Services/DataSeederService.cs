@@ -415,7 +415,7 @@ public class DataSeederService : IDataSeederService
                 Id = Guid.NewGuid(),
                 IdentityReference = "CUST003",
                 Status = OrderStatus.Processing,
-                TotalAmount = 84.98m,
+                TotalAmount = 84.97m,
                 Currency = "GBP",
                 ShippingName = "Michael Brown",
                 ShippingAddress = "789 Park Lane",
