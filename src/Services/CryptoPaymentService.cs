@@ -145,7 +145,7 @@ public class CryptoPaymentService : ICryptoPaymentService
         payment.PaidAmount = amount;
         payment.TransactionHash = transactionHash;
 
-        // Set timestamps based on status; only the first confirmation moves a pending order on
+        // Set timestamps based on status; only the first confirmation marks the order paid
         var orderPaid = false;
         if (status == PaymentStatus.Paid || (status == PaymentStatus.Completed && confirmations >= 3))
         {
@@ -156,9 +156,11 @@ public class CryptoPaymentService : ICryptoPaymentService
                 .Include(o => o.Customer)
                 .FirstOrDefaultAsync(o => o.Id == payment.OrderId);
                 
-            if (order != null && order.Status == OrderStatus.PendingPayment)
+            if (order != null && order.PaidAt == null)
             {
-                order.Status = OrderStatus.PaymentReceived;
+                // An order that is no longer pending, such as one on hold, keeps its status
+                if (order.Status == OrderStatus.PendingPayment)
+                    order.Status = OrderStatus.PaymentReceived;
                 order.PaidAt = DateTime.UtcNow;
                 orderPaid = true;
             }
