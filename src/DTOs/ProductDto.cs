@@ -6,7 +6,6 @@ public class ProductDto : CreateProductDto
 {
     public Guid Id { get; set; }
     public string CategoryName { get; set; } = string.Empty;
-    public bool IsActive { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
     public List<ProductPhotoDto> Photos { get; set; } = new();
@@ -25,6 +24,7 @@ public class CreateProductDto
     public Guid CategoryId { get; set; }
     public Guid? VariantCollectionId { get; set; }
     public string? VariantsJson { get; set; }
+    public bool IsActive { get; set; } = true;
 }
 
 /// <summary>

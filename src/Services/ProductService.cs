@@ -184,11 +184,21 @@ namespace LittleShop.Services
                 VariantsJson = createProductDto.VariantsJson,
                 CreatedAt = DateTime.UtcNow,
                 UpdatedAt = DateTime.UtcNow,
-                IsActive = true
+                IsActive = createProductDto.IsActive
             };
 
             _context.Products.Add(product);
-            await _context.SaveChangesAsync();
+            try
+            {
+                await _context.SaveChangesAsync();
+            }
+            catch
+            {
+                // A product that was not stored must not stay tracked, or each later save on this
+                // context would try to insert it again and fail the same way.
+                _context.Entry(product).State = EntityState.Detached;
+                throw;
+            }
 
             var category = await _context.Categories.FindAsync(createProductDto.CategoryId);
 
