@@ -95,25 +95,35 @@ public class ProductEditorTests
         await Choose(form.FindComponent<RadzenDropDown<Guid>>(), books.Id);
         await Choose(form.FindComponent<RadzenDropDown<Guid?>>(), (Guid?)collection.Id);
 
-        // A price of 0 is refused before anything is saved.
+        // A price of 0 is refused before anything is saved, by Save and by Save + New.
         form.Find("form").Submit();
+        form.FindAll("button").Single(b => b.TextContent.Contains("Save + New")).Click();
         Assert.False(await context.Products.AnyAsync(p => p.Name == "Reading Light"));
         Assert.Contains("Price", form.Find(".validation-message").TextContent);
 
         await Set(form.FindComponent<RadzenNumeric<decimal>>(), 12.5m);
+        await Set(form.FindComponent<RadzenCheckBox<bool>>(), false);
+        form.FindAll("button").Single(b => b.TextContent.Contains("Add Multi-Buy")).Click();
         form.Find("form").Submit();
         var light = await context.Products.AsNoTracking().SingleAsync(p => p.Name == "Reading Light");
-        Assert.Equal((12.5m, collection.Id), (light.Price, light.VariantCollectionId));
+        Assert.Equal((12.5m, collection.Id, false), (light.Price, light.VariantCollectionId, light.IsActive));
+        Assert.True((await context.ProductMultiBuys.SingleAsync(m => m.ProductId == light.Id)).IsActive);
         Assert.EndsWith($"/Admin/Products/Editor/{light.Id}", navigation.Uri);
 
         var edit = app.FindComponent<ProductEditor>();
         Assert.Contains("Edit: Reading Light", edit.Find("h2").TextContent);
         await Set(edit.FindComponent<RadzenTextBox>(), "Reading Light XL");
+        // The stored offer is removed, and a new one added with its Active box unticked.
+        edit.Find("button.rz-danger").Click();
+        edit.FindAll("button").Single(b => b.TextContent.Contains("Add Multi-Buy")).Click();
+        await Set(edit.FindComponents<RadzenCheckBox<bool>>()[1], false);
         edit.Find("form").Submit();
         edit.WaitForAssertion(() => Assert.Contains("Edit: Reading Light XL", edit.Find("h2").TextContent));
+        Assert.Equal(new[] { false, false }, await context.ProductMultiBuys.AsNoTracking().Where(m => m.ProductId == light.Id).Select(m => m.IsActive).ToArrayAsync());
 
         edit.FindAll("button").Single(b => b.TextContent.Contains("Clone")).Click();
         var copy = await context.Products.AsNoTracking().SingleAsync(p => p.Name == "Reading Light XL (Copy)");
+        Assert.False(copy.IsActive);
         Assert.EndsWith($"/Admin/Products/Editor/{copy.Id}", navigation.Uri);
         Assert.Contains("Edit: Reading Light XL (Copy)", app.FindComponent<ProductEditor>().Find("h2").TextContent);
 

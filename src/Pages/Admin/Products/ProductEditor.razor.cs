@@ -33,6 +33,7 @@ public class ProductEditor : ComponentBase
     private bool _saving;
     private bool _uploading;
     private string? _saveError;
+    private EditContext? _editContext;
     
     // Data
     private List<CategoryDto> _categories = new();
@@ -115,6 +116,8 @@ public class ProductEditor : ComponentBase
     
     private async Task HandleSaveAndNew()
     {
+        // Save + New is no submit button, so it runs the form's validation itself.
+        if (_editContext?.Validate() != true) return;
         await SaveProduct(true);
     }
     
@@ -143,10 +146,12 @@ public class ProductEditor : ComponentBase
                     StockQuantity = _model.StockQuantity,
                     CategoryId = _model.CategoryId,
                     VariantCollectionId = _model.VariantCollectionId,
-                    VariantsJson = _model.VariantsJson
+                    VariantsJson = _model.VariantsJson,
+                    IsActive = _model.IsActive
                 };
                 
                 var created = await ProductService.CreateProductAsync(createDto);
+                await SaveMultiBuys(created.Id);
                 
                 // Save + New on a new product stays on this route and resets local state, because
                 // ProductId is still null and the next save is another create.
@@ -181,6 +186,7 @@ public class ProductEditor : ComponentBase
                 };
                 
                 await ProductService.UpdateProductAsync(ProductId.Value, updateDto);
+                await SaveMultiBuys(ProductId.Value);
                 
                 // On an existing product, Save + New navigates to the blank editor route instead
                 // of clearing the form in place. Clearing in place would keep ProductId and
@@ -206,6 +212,38 @@ public class ProductEditor : ComponentBase
         }
     }
     
+    /// <summary>
+    /// Stores the multi-buy grid's edits with the product: stored offers that were removed from
+    /// the grid are deleted, new ones are created, and unticked ones are made inactive.
+    /// </summary>
+    private async Task SaveMultiBuys(Guid productId)
+    {
+        var stored = (await ProductService.GetProductMultiBuysAsync(productId)).ToList();
+        foreach (var removed in stored.Where(s => _multiBuys.All(mb => mb.Id != s.Id)))
+        {
+            await ProductService.DeleteProductMultiBuyAsync(removed.Id);
+        }
+        foreach (var multiBuy in _multiBuys)
+        {
+            if (stored.All(s => s.Id != multiBuy.Id))
+            {
+                multiBuy.Id = (await ProductService.CreateProductMultiBuyAsync(new CreateProductMultiBuyDto
+                {
+                    ProductId = productId,
+                    Name = multiBuy.Name,
+                    Description = multiBuy.Description,
+                    Quantity = multiBuy.Quantity,
+                    Price = multiBuy.Price,
+                    SortOrder = multiBuy.SortOrder
+                })).Id;
+            }
+            if (!multiBuy.IsActive)
+            {
+                await ProductService.UpdateProductMultiBuyAsync(multiBuy.Id, new UpdateProductMultiBuyDto { IsActive = false });
+            }
+        }
+    }
+    
     private async Task HandleCloneProduct()
     {
         // Clone needs a saved source, so this is a no-op on the create page. The Clone button is
@@ -227,7 +265,8 @@ public class ProductEditor : ComponentBase
                 StockQuantity = _model.StockQuantity,
                 CategoryId = _model.CategoryId,
                 VariantCollectionId = _model.VariantCollectionId,
-                VariantsJson = _model.VariantsJson
+                VariantsJson = _model.VariantsJson,
+                IsActive = _model.IsActive
             };
             
             var cloned = await ProductService.CreateProductAsync(cloneDto);
@@ -348,10 +387,10 @@ public class ProductEditor : ComponentBase
             // Only the Save button is a submit button, so this callback runs only after
             // data-annotation validation passes.
             builder.AddComponentParameter(14, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, HandleSaveProduct));
-            // The EditContext argument is not used. The form body always renders from this
-            // component's own fields, and EditForm's cascade still reaches
+            // The EditContext argument is kept for Save + New's validation. The form body always
+            // renders from this component's own fields, and EditForm's cascade still reaches
             // DataAnnotationsValidator and ValidationMessage.
-            builder.AddAttribute(15, "ChildContent", (RenderFragment<EditContext>)(context => RenderFormContent));
+            builder.AddAttribute(15, "ChildContent", (RenderFragment<EditContext>)(context => { _editContext = context; return RenderFormContent; }));
             builder.CloseComponent();
             
             if (_saveError != null)
