@@ -29,12 +29,22 @@ public class ProductEditorTests
 
         var form = ctx.Render(Editor(editor, null));
         form.FindAll("input.form-control")[0].Change("Desk Lamp");
-        form.FindAll("input.form-control")[1].Change("19.99");
+        form.Find("input.form-check-input").Change(false);
+        // With no category the save fails; the user is told and keeps the input.
+        form.Find("button.btn-success").Click();
+        Assert.Contains("Error saving product", form.Find(".alert-danger").TextContent);
+        Assert.Equal("Desk Lamp", form.FindAll("input.form-control")[0].GetAttribute("value"));
+        // Save + Add New goes through the form's validation: an empty price box saves nothing.
         form.Find("select.form-select").Change(books.Id.ToString());
+        form.FindAll("input.form-control")[1].Change("");
+        form.Find("button.btn-success").Click();
+        Assert.Contains("Price", form.Find(".validation-message").TextContent);
+        Assert.False(await context.Products.AnyAsync(p => p.Name == "Desk Lamp"));
+        form.FindAll("input.form-control")[1].Change("19.99");
         form.Find("form").Submit();
 
         var lamp = await context.Products.AsNoTracking().SingleAsync(p => p.Name == "Desk Lamp");
-        Assert.True(lamp.IsActive);
+        Assert.False(lamp.IsActive);
         Assert.Equal((19.99m, books.Id), (lamp.Price, lamp.CategoryId));
         Assert.EndsWith($"{route}/{lamp.Id}", navigation.Uri);
 
@@ -57,6 +67,12 @@ public class ProductEditorTests
         var page = await admin.GetStringAsync($"{route}/{lamp.Id}");
         Assert.Contains("value=\"Desk Lamp\"", page);
         Assert.Contains("_framework/blazor.server.js", page);
+
+        // A product that fails to load is not offered for saving over the stored one.
+        await context.Database.ExecuteSqlRawAsync("ALTER TABLE ProductPhotos RENAME TO PhotosAway");
+        var broken = ctx.Render(Editor(editor, lamp.Id));
+        Assert.Contains("Error loading product", broken.Find(".alert-danger").TextContent);
+        Assert.Empty(broken.FindAll("form"));
     }
 
     [Fact]

@@ -25,6 +25,9 @@ public class ProductsBlazor : ComponentBase
     private ProductFormModel product = new();
     private List<CategoryDto> categories = new();
     private string selectedTab = "details";
+    private string? loadError;
+    private string? saveError;
+    private EditContext? editContext;
 
     /// <summary>
     /// A route id of Guid.Empty counts as new, the same as no id at all. Both cases skip loading
@@ -97,9 +100,10 @@ public class ProductsBlazor : ComponentBase
         }
         catch (Exception ex)
         {
-            // Failures are only written to the console. The page still renders, with whatever
-            // product held before the call.
+            // The failure is shown in place of the form, so no save can write the defaults over
+            // the stored product.
             Console.WriteLine($"Error loading product: {ex.Message}");
+            loadError = $"Error loading product: {ex.Message}";
         }
     }
 
@@ -110,10 +114,10 @@ public class ProductsBlazor : ComponentBase
 
     private async Task OnSubmit()
     {
+        saveError = null;
         try
         {
-            // The create DTO carries no IsActive, so the Active checkbox does not affect a create;
-            // the update DTO carries it.
+            // Both the create and the update DTO carry the Active checkbox.
             if (isNewProduct)
             {
                 var createDto = new CreateProductDto
@@ -124,7 +128,8 @@ public class ProductsBlazor : ComponentBase
                     StockQuantity = product.StockQuantity,
                     CategoryId = product.CategoryId,
                     Weight = product.Weight,
-                    WeightUnit = product.WeightUnit
+                    WeightUnit = product.WeightUnit,
+                    IsActive = product.IsActive
                 };
                 
                 var result = await ProductService.CreateProductAsync(createDto);
@@ -153,18 +158,21 @@ public class ProductsBlazor : ComponentBase
         }
         catch (Exception ex)
         {
-            // Save errors are only logged. The user gets no message and stays on the page.
+            // The user is shown the error and stays on the page with the input.
             Console.WriteLine($"Error saving product: {ex.Message}");
+            saveError = $"Error saving product: {ex.Message}";
         }
     }
 
     /// <summary>
-    /// Runs OnSubmit directly, so this path does not go through EditForm validation.
+    /// Runs the EditForm's validation itself, since the button is no submit button, then OnSubmit.
     /// </summary>
     private async Task OnSaveAndAddNew()
     {
-        // OnSubmit catches its own exceptions, so the steps below run even when saving failed.
+        if (editContext?.Validate() != true) return;
+        // OnSubmit catches its own exceptions; a failed save keeps the form and the route.
         await OnSubmit();
+        if (saveError != null) return;
         // The form is reset before navigating so the blank-product route starts from defaults and
         // the details tab.
         InitializeNewProduct();
@@ -201,7 +209,7 @@ public class ProductsBlazor : ComponentBase
         AddTabButton(builder, 8, "photos", "fa-camera", "Photos", isNewProduct);
         builder.CloseElement();
 
-        if (selectedTab == "details")
+        if (selectedTab == "details" && loadError == null)
         {
             builder.OpenElement(9, "div");
             builder.AddAttribute(10, "class", "card");
@@ -211,9 +219,9 @@ public class ProductsBlazor : ComponentBase
             builder.AddComponentParameter(14, "Model", product);
             builder.AddComponentParameter(15, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, OnSubmit));
             // The form body is built by BuildDetailsForm against the component's own product
-            // field, so the EditContext argument is ignored. Every input binds straight to
-            // product, which is also the EditForm Model.
-            builder.AddComponentParameter(16, "ChildContent", (RenderFragment<EditContext>)(context => BuildDetailsForm));
+            // field; the EditContext argument is kept for Save + Add New's validation. Every
+            // input binds straight to product, which is also the EditForm Model.
+            builder.AddComponentParameter(16, "ChildContent", (RenderFragment<EditContext>)(context => { editContext = context; return BuildDetailsForm; }));
             builder.CloseComponent();
             builder.CloseElement();
             builder.CloseElement();
@@ -255,6 +263,14 @@ public class ProductsBlazor : ComponentBase
                 "<div class=\"card-body\"><p class=\"text-info\">Photo management integration pending.</p>" +
                 "<input type=\"file\" class=\"form-control\" accept=\"image/*\" multiple>" +
                 "<small class=\"form-text text-muted\">Select multiple images to upload.</small></div></div>");
+        }
+
+        if (loadError != null || saveError != null)
+        {
+            builder.OpenElement(29, "div");
+            builder.AddAttribute(30, "class", "alert alert-danger mt-3");
+            builder.AddContent(31, loadError ?? saveError);
+            builder.CloseElement();
         }
 
         builder.CloseElement();

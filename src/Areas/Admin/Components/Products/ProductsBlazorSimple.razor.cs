@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using LittleShop.DTOs;
 using LittleShop.Services;
 using LittleShop.Enums;
@@ -23,6 +24,8 @@ namespace LittleShop.Areas.Admin.Components.Products
         /// "multibuys" or "photos".
         /// </summary>
         private string selectedTab = "details";
+        private string? loadError;
+        private string? saveError;
 
         // Simple form class
         public class ProductFormModel
@@ -107,6 +110,7 @@ namespace LittleShop.Areas.Admin.Components.Products
             {
                 // Handle error
                 Console.WriteLine($"Error loading product: {ex.Message}");
+                loadError = $"Error loading product: {ex.Message}";
             }
         }
 
@@ -117,6 +121,7 @@ namespace LittleShop.Areas.Admin.Components.Products
 
         private async Task OnSubmit()
         {
+            saveError = null;
             try
             {
                 if (isNewProduct)
@@ -129,7 +134,8 @@ namespace LittleShop.Areas.Admin.Components.Products
                         StockQuantity = product.StockQuantity,
                         CategoryId = product.CategoryId,
                         Weight = product.Weight,
-                        WeightUnit = product.WeightUnit
+                        WeightUnit = product.WeightUnit,
+                        IsActive = product.IsActive
                     };
                     var result = await ProductService.CreateProductAsync(createDto);
                     var productResult = result;
@@ -159,14 +165,17 @@ namespace LittleShop.Areas.Admin.Components.Products
             {
                 // Handle error
                 Console.WriteLine($"Error saving product: {ex.Message}");
+                saveError = $"Error saving product: {ex.Message}";
             }
         }
 
-        private async Task OnSaveAndAddNew()
+        private async Task OnSaveAndAddNew(EditContext editContext)
         {
-            // OnSubmit catches and logs its own exceptions, so the reset and navigation below run
-            // whether or not the save went through.
+            // The button is no submit button, so it runs the form's validation itself. OnSubmit
+            // catches its own exceptions; a failed save keeps the form and the page.
+            if (!editContext.Validate()) return;
             await OnSubmit();
+            if (saveError != null) return;
             
             // Reset form for new product
             InitializeNewProduct();
