@@ -319,8 +319,9 @@ namespace LittleShop.Services
             if (photo == null) return false;
 
             // Only a file inside uploads/products is deleted: a photo added by URL may name any path.
-            var uploadsPath = Path.GetFullPath(Path.Combine(_environment.WebRootPath ?? "wwwroot", "uploads", "products"));
-            var filePath = Path.GetFullPath(Path.Combine(_environment.WebRootPath ?? "wwwroot", photo.FilePath.TrimStart('/')));
+            var webRoot = _environment.WebRootPath ?? "wwwroot";
+            var uploadsPath = Path.GetFullPath(Path.Combine(webRoot, "uploads", "products"));
+            var filePath = Path.GetFullPath(Path.Combine(webRoot, photo.FilePath.TrimStart('/')));
             if (filePath.StartsWith(uploadsPath + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(filePath))
             {
                 File.Delete(filePath);
