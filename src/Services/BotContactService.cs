@@ -30,30 +30,30 @@ public class BotContactService : IBotContactService
     /// </summary>
     public async Task<BotContact> RecordContactAsync(Guid botId, TelegramUserDto user)
     {
-        var existingContact = await _context.BotContacts
+        var contact = await _context.BotContacts
             .FirstOrDefaultAsync(c => c.BotId == botId && c.TelegramUserId == user.Id);
 
         // The update path leaves Status, IsActive and LastKnownLanguage as they are, so a Migrated
         // contact stays Migrated and the language recorded at creation is kept.
-        if (existingContact != null)
+        if (contact != null)
         {
             // Update existing contact
-            existingContact.TelegramUsername = user.Username ?? string.Empty;
+            contact.TelegramUsername = user.Username ?? string.Empty;
             // Trim drops the gap when a name part is missing: FirstName "Ann" with LastName null
             // gives "Ann " and is stored as "Ann". With both null the result is empty.
-            existingContact.DisplayName = $"{user.FirstName} {user.LastName}".Trim();
-            existingContact.FirstName = user.FirstName ?? string.Empty;
-            existingContact.LastName = user.LastName ?? string.Empty;
-            existingContact.LastContactDate = DateTime.UtcNow;
-            existingContact.TotalInteractions++;
-            existingContact.UpdatedAt = DateTime.UtcNow;
+            contact.DisplayName = $"{user.FirstName} {user.LastName}".Trim();
+            contact.FirstName = user.FirstName ?? string.Empty;
+            contact.LastName = user.LastName ?? string.Empty;
+            contact.LastContactDate = DateTime.UtcNow;
+            contact.TotalInteractions++;
+            contact.UpdatedAt = DateTime.UtcNow;
             
-            _context.BotContacts.Update(existingContact);
+            _context.BotContacts.Update(contact);
         }
         else
         {
             // Create new contact
-            existingContact = new BotContact
+            contact = new BotContact
             {
                 Id = Guid.NewGuid(),
                 BotId = botId,
@@ -72,13 +72,13 @@ public class BotContactService : IBotContactService
                 IsActive = true
             };
 
-            await _context.BotContacts.AddAsync(existingContact);
+            await _context.BotContacts.AddAsync(contact);
         }
 
         await _context.SaveChangesAsync();
         _logger.LogInformation("Recorded contact {UserId} for bot {BotId}", user.Id, botId);
         
-        return existingContact;
+        return contact;
     }
 
     /// <summary>

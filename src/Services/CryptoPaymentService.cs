@@ -129,14 +129,14 @@ public class CryptoPaymentService : ICryptoPaymentService
         };
     }
 
-    public async Task<bool> ProcessSilverPayWebhookAsync(string orderId, PaymentStatus status, decimal amount, string transactionHash = null, int confirmations = 0)
+    public async Task<bool> ProcessSilverPayWebhookAsync(string silverPayOrderId, PaymentStatus status, decimal amount, string transactionHash = null, int confirmations = 0)
     {
         var payment = await _context.CryptoPayments
-            .FirstOrDefaultAsync(cp => cp.SilverPayOrderId == orderId);
+            .FirstOrDefaultAsync(cp => cp.SilverPayOrderId == silverPayOrderId);
 
         if (payment == null)
         {
-            _logger.LogWarning("Received SilverPAY webhook for unknown order {OrderId}", orderId);
+            _logger.LogWarning("Received SilverPAY webhook for unknown order {OrderId}", silverPayOrderId);
             return false;
         }
 
@@ -175,7 +175,7 @@ public class CryptoPaymentService : ICryptoPaymentService
         }
         
         _logger.LogInformation("Processed SilverPAY webhook for order {OrderId}, status: {Status}, confirmations: {Confirmations}",
-            orderId, status, confirmations);
+            silverPayOrderId, status, confirmations);
             
         return true;
     }

@@ -53,11 +53,11 @@ public class DataSeederService : IDataSeederService
         }
 
         // Check if production data already exists - if so, just update stock
-        var existingProducts = await _context.Products.AnyAsync(p => p.Name.Contains("Wireless Noise-Cancelling Headphones"));
+        var sampleDataExists = await _context.Products.AnyAsync(p => p.Name.Contains("Wireless Noise-Cancelling Headphones"));
         // The whole sample set counts as present only if some product name contains this
         // headphones name. Renaming or deleting that product makes the next run add every
         // category, product, rate, order and payment again.
-        if (existingProducts)
+        if (sampleDataExists)
         {
             await UpdateProductionStockAsync();
             return;

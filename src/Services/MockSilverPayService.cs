@@ -100,7 +100,7 @@ public class MockSilverPayService : ISilverPayService
         return null;
     }
 
-    public async Task<bool> ValidateWebhookAsync(string signature, string payload)
+    public async Task<bool> ValidateWebhookAsync(string payload, string signature)
     {
         await Task.Delay(10); // Simulate validation
         return true; // Always valid for mock
