@@ -416,7 +416,7 @@ namespace LittleShop.Services
             };
         }
 
-        // Enhanced Order Workflow Methods
+        // Order workflow methods
 
         public async Task<bool> AcceptOrderAsync(Guid id, string userName, AcceptOrderDto acceptDto)
         {
@@ -660,14 +660,12 @@ namespace LittleShop.Services
         /// </summary>
         public async Task<IEnumerable<OrderDto>> GetOrdersForPackingAsync()
         {
-            var orders = await GetOrdersByStatusAsync(OrderStatus.Accepted);
-            return orders;
+            return await GetOrdersByStatusAsync(OrderStatus.Accepted);
         }
 
         public async Task<IEnumerable<OrderDto>> GetOrdersOnHoldAsync()
         {
-            var orders = await GetOrdersByStatusAsync(OrderStatus.OnHold);
-            return orders;
+            return await GetOrdersByStatusAsync(OrderStatus.OnHold);
         }
 
         private async Task SendNewOrderNotification(Order order)

@@ -122,15 +122,13 @@ public class ShippingRateService : IShippingRateService
     {
         // The weight is compared as given, so it must use the same unit as MinWeight and
         // MaxWeight.
-        var weightInGrams = weight;
-        
         // Comparing lowercased values on both sides makes the country match case-insensitive, so
         // "uk" finds a rate stored as "UK".
         var rate = await _context.ShippingRates
             .Where(sr => sr.IsActive && 
                         sr.Country.ToLower() == country.ToLower() &&
-                        sr.MinWeight <= weightInGrams &&
-                        sr.MaxWeight >= weightInGrams)
+                        sr.MinWeight <= weight &&
+                        sr.MaxWeight >= weight)
             .OrderBy(sr => sr.Price)
             .FirstOrDefaultAsync();
 

@@ -138,11 +138,10 @@ namespace LittleShop.Areas.Admin.Components.Products
                         IsActive = product.IsActive
                     };
                     var result = await ProductService.CreateProductAsync(createDto);
-                    var productResult = result;
                     
                     // Navigate to edit mode with new product ID; Blazor.cshtml hosts this component
                     // without a router, so only a full load opens the new page.
-                    Navigation.NavigateTo($"/admin/products/blazor/{productResult.Id}", forceLoad: true);
+                    Navigation.NavigateTo($"/admin/products/blazor/{result.Id}", forceLoad: true);
                 }
                 else
                 {
