@@ -284,7 +284,7 @@ public class ProductImportService : IProductImportService
     {
         var sb = new StringBuilder();
         
-        // Simplified Headers
+        // Headers
         sb.AppendLine("Name,Description,Price,Weight,WeightUnit,StockQuantity,CategoryName,IsActive,Variations,PhotoUrls");
         
         // Sample Data 1 - with variations and photos

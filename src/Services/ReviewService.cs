@@ -80,7 +80,7 @@ namespace LittleShop.Services
             return reviews.Select(MapToDto);
         }
 
-        // Enhanced review management methods
+        // Review management methods
 
         public async Task<ReviewSummaryDto?> GetProductReviewSummaryAsync(Guid productId)
         {
